@@ -60,10 +60,11 @@ namespace OtsuFiltering
                                 scan_col = ((scan_col % in_data.Width) + in_data.Width) % in_data.Width;
                             }
 
-                            // Past the right edge only column 0 is read, not a full wrap.
+                            // Columns wrap right too, so the last column with radius 2 reads
+                            // columns 0 and 1.
                             if (scan_col >= in_data.Width)
                             {
-                                scan_col = 0;
+                                scan_col = scan_col % in_data.Width;
                             }
 
                             var data = old_data[data_window_row + scan_col];

@@ -417,7 +417,7 @@ namespace OtsuFiltering
 
                         // Starting after prev_row keeps the three points distinct when prev_row
                         // was taken from ahead of the current row.
-                        for (int j = Math.Max(prev_row, curr_row + 1); j < rows; ++j)
+                        for (int j = Math.Max(prev_row + 1, curr_row + 1); j < rows; ++j)
                         {
                             int next_pos = j * in_data.Columns + curr_col;
                             float next_val = data[next_pos];
@@ -1298,9 +1298,9 @@ namespace OtsuFiltering
 
         unsafe static public ScanData FillScanDataWithOtsuResults(ScanData in_data, OtsuFilteringResults results)
         {
-            using (ScanData data = in_data.Clone())
+            ScanData data = in_data.Clone();
             {
-                float* in_ptr = in_data.GetDataArray();
+                float* in_ptr = data.GetDataArray();
                 byte* res_ptr = results.Results;
 
                 for (int asd = 0; asd < data.Rows; ++asd)
@@ -1322,9 +1322,9 @@ namespace OtsuFiltering
 
         unsafe static public ScanData FillScanDataWithOtsuResults(ScanData in_data, OtsuFilteringResults results, int start, int end)
         {
-            using (ScanData data = in_data.Clone())
+            ScanData data = in_data.Clone();
             {
-                float* in_ptr = in_data.GetDataArray();
+                float* in_ptr = data.GetDataArray();
                 byte* res_ptr = results.Results;
 
                 for (int asd = start; asd <= end; ++asd)

@@ -27,12 +27,11 @@ namespace OtsuFiltering
 
         public unsafe void Dispose()
         {
-            // Dispose clears Results but not ResultsPtr, so a second call frees the same pointer
-            // again.
             if (this.ResultsPtr != IntPtr.Zero)
             {
                 this.Results = (byte*)0;
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(this.ResultsPtr);
+                this.ResultsPtr = IntPtr.Zero;
             }
 
             GC.SuppressFinalize(this);

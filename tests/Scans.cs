@@ -20,5 +20,13 @@ namespace OtsuFiltering.Tests
                     data[row * cols + col] = height(row, col);
             return new ScanData(data, ptr, cols, rows, 0, cols, 0, (rows - 1) * 100, 0, 2, Matrix.Identity);
         }
+
+        /// <summary>The heights of a scan, row-major.</summary>
+        public static unsafe float[] Values(ScanData scan)
+        {
+            float[] values = new float[scan.Rows * scan.Columns];
+            Marshal.Copy((IntPtr)scan.GetDataArray(), values, 0, values.Length);
+            return values;
+        }
     }
 }
