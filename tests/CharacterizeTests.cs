@@ -16,6 +16,17 @@ namespace OtsuFiltering.Tests
         }
 
         [Fact]
+        public void LabelsByThresholdThenStepsAndSinglePixels()
+        {
+            // One row, so no slope: a step of 300 makes both its points lug side, and so does a
+            // lone lug pixel between grooves; the end columns keep their first labels.
+            using (ScanData scan = Scans.Of(11, 500, 500, 800, 800, 800, 0, 800, 0, Scans.Invalid, 800, 800))
+                Assert.Equal(
+                    new[] { LugSurface, LugSide, LugSide, LugSurface, LugSurface, GrooveBottom, LugSide, GrooveBottom, Invalid, LugSurface, LugSurface },
+                    Labels(scan, 100));
+        }
+
+        [Fact]
         public void SlopeTakesThreeDistinctRowsAtTheFirstValidRow()
         {
             // One column, radially: invalid, flat, flat, a steep rise, flat.

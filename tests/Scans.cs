@@ -21,6 +21,12 @@ namespace OtsuFiltering.Tests
             return new ScanData(data, ptr, cols, rows, 0, cols, 0, (rows - 1) * 100, 0, 2, Matrix.Identity);
         }
 
+        /// <summary>A scan of the given heights, row-major, cols a row.</summary>
+        public static ScanData Of(int cols, params float[] heights)
+        {
+            return Make(heights.Length / cols, cols, (row, col) => heights[row * cols + col]);
+        }
+
         /// <summary>The heights of a scan, row-major.</summary>
         public static unsafe float[] Values(ScanData scan)
         {
