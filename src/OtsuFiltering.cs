@@ -65,7 +65,8 @@ namespace OtsuFiltering
 
 
         /// <summary>
-        /// Splits each row into 32 equal column blocks. In each block, points outside the lower and
+        /// Splits each row into 32 equal column blocks, the last one also taking the columns left
+        /// over when 32 does not divide the row. In each block, points outside the lower and
         /// upper percentiles of that block's values are rejected. lower and upper are fractions of
         /// the block size. upper must stay below 1, because upper * Count is used as an index.
         /// Example: a step of 20 with lower 0.05 and upper 0.95 keeps the sorted values at indices
@@ -87,20 +88,21 @@ namespace OtsuFiltering
             List<float> line_values = new List<float>();
             for (int col_idx = 0; col_idx < numBins; ++col_idx)
             {
+                int end = col_idx == numBins - 1 ? cols : col_idx * step + step;
                 for (int row_idx = 0; row_idx < rows; ++row_idx)
                 {
                     int row_pos = row_idx * cols;
                     line_values.Clear();
                     CurrentMax = 0;
                     CurrentMin = 0;
-                    for (int j = col_idx * step; j < col_idx * step + step; ++j)
+                    for (int j = col_idx * step; j < end; ++j)
                     {
                         line_values.Add(data[j + row_pos]);
                     }
                     line_values.Sort();
                     CurrentMin = line_values[(int)(line_values.Count * lower)];
                     CurrentMax = line_values[(int)(line_values.Count * upper)];
-                    for (int j = col_idx * step; j < col_idx * step + step; ++j)
+                    for (int j = col_idx * step; j < end; ++j)
                     {
                         if (data[j + row_pos] < CurrentMin || data[j + row_pos] > CurrentMax)
                             result[j + row_pos] = float.MaxValue;
@@ -702,13 +704,13 @@ namespace OtsuFiltering
 
                             float Bmax = 0;
                             // Tries at most four times. Each retry applies a stronger row median
-                            // (2, 3, 4, 5) until the threshold drops below
+                            // (2, 3, 4) until the threshold drops below
                             // TREAD_SURFACE_THRESHOLD. If it never does, the last threshold is
-                            // used anyway.
+                            // used anyway, on the data it was taken from.
                             for (int i = 1; i < 5; ++i)
                             {
                                 Bmax = CalculateOtsuThresold(from_hull, 0, scan.Columns, 100);
-                                if (Bmax < TREAD_SURFACE_THRESHOLD)
+                                if (Bmax < TREAD_SURFACE_THRESHOLD || i == 4)
                                     break;
                                 from_hull.MedianFilterRows(i + 1);
                                 if (m_debug != null)

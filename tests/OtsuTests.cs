@@ -26,6 +26,8 @@ namespace OtsuFiltering.Tests
                 for (int i = 0; i < mask.Length; ++i)
                     bytes[i] = mask.Results[i];
                 Assert.Equal(new byte[] { 0, 0, 0, 1, 1, 0 }, bytes);
+                // A second Dispose, which the dispose pattern allows, frees nothing more.
+                mask.Dispose();
                 mask.Dispose();
             }
         }

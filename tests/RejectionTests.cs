@@ -14,9 +14,10 @@ namespace OtsuFiltering.Tests
         public void PercentilesAreTakenInEachOfThe32Blocks()
         {
             // Blocks of 5 columns, each 100 higher than the one before: 30% and 70% keep the
-            // block's sorted values at indices 1 to 3.
+            // block's sorted values at indices 1 to 3. The last block also takes the 2 columns
+            // left over, so its 7 values keep indices 2 to 4.
             float[] pattern = { 5, 1, 3, 2, 4 };
-            using (ScanData scan = Scans.Make(1, 160, (row, col) => pattern[col % 5] + 100 * (col / 5)))
+            using (ScanData scan = Scans.Make(1, 162, (row, col) => pattern[col % 5] + 100 * System.Math.Min(col / 5, 31)))
             using (ScanData kept = OtsuFiltering.TreadRejectionFilter(scan, 0.3, 0.7))
             {
                 float[] expected = Scans.Values(scan).Select((v, col) => v % 100 >= 2 && v % 100 <= 4 ? v : X).ToArray();
