@@ -1301,49 +1301,45 @@ namespace OtsuFiltering
         unsafe static public ScanData FillScanDataWithOtsuResults(ScanData in_data, OtsuFilteringResults results)
         {
             ScanData data = in_data.Clone();
+            float* in_ptr = data.GetDataArray();
+            byte* res_ptr = results.Results;
+
+            for (int row = 0; row < data.Rows; ++row)
             {
-                float* in_ptr = data.GetDataArray();
-                byte* res_ptr = results.Results;
+                int pos = row * results.Width;
 
-                for (int asd = 0; asd < data.Rows; ++asd)
+                for (int col = 0; col < results.Width; ++col)
                 {
-                    int pos = asd * results.Width;
-
-                    for (int row = 0; row < results.Width; ++row)
+                    if (res_ptr[pos + col] == 0)
                     {
-                        if (res_ptr[pos + row] == 0)
-                        {
-                            in_ptr[pos + row] = float.MaxValue;
-                        }
+                        in_ptr[pos + col] = float.MaxValue;
                     }
                 }
-
-                return data;
             }
+
+            return data;
         }
 
         unsafe static public ScanData FillScanDataWithOtsuResults(ScanData in_data, OtsuFilteringResults results, int start, int end)
         {
             ScanData data = in_data.Clone();
+            float* in_ptr = data.GetDataArray();
+            byte* res_ptr = results.Results;
+
+            for (int row = start; row <= end; ++row)
             {
-                float* in_ptr = data.GetDataArray();
-                byte* res_ptr = results.Results;
+                int pos = row * results.Width;
 
-                for (int asd = start; asd <= end; ++asd)
+                for (int col = 0; col < results.Width; ++col)
                 {
-                    int pos = asd * results.Width;
-
-                    for (int row = 0; row < results.Width; ++row)
+                    if (res_ptr[pos + col] == 0)
                     {
-                        if (res_ptr[pos + row] == 0)
-                        {
-                            in_ptr[pos + row] = float.MaxValue;
-                        }
+                        in_ptr[pos + col] = float.MaxValue;
                     }
                 }
-
-                return data;
             }
+
+            return data;
         }
     }
 }
