@@ -379,10 +379,9 @@ namespace OtsuFiltering
             double lug_angle_threshold = Math.Cos(lug_angle_threshold_degrees * Math.PI / 180.0);
             Parallel.For(0, cols, col =>
             {
-                int curr_col = col;
                 for (int curr_row = 0; curr_row < rows; ++curr_row)
                 {
-                    int pos = curr_row * in_data.Columns + curr_col;
+                    int pos = curr_row * in_data.Columns + col;
                     float Pc = data[pos];
                     if (Pc != float.MaxValue)
                     {
@@ -393,7 +392,7 @@ namespace OtsuFiltering
                         // point after it instead.
                         for (int j = curr_row - 1; j != -1; --j)
                         {
-                            int prev_pos = j * in_data.Columns + curr_col;
+                            int prev_pos = j * in_data.Columns + col;
                             float prev_val = data[prev_pos];
                             if (prev_val != float.MaxValue)
                             {
@@ -406,7 +405,7 @@ namespace OtsuFiltering
                         {
                             for (int j = curr_row + 1; j < rows; ++j)
                             {
-                                int prev_pos = j * in_data.Columns + curr_col;
+                                int prev_pos = j * in_data.Columns + col;
                                 float prev_val = data[prev_pos];
                                 if (prev_val != float.MaxValue)
                                 {
@@ -421,7 +420,7 @@ namespace OtsuFiltering
                         // was taken from ahead of the current row.
                         for (int j = Math.Max(prev_row + 1, curr_row + 1); j < rows; ++j)
                         {
-                            int next_pos = j * in_data.Columns + curr_col;
+                            int next_pos = j * in_data.Columns + col;
                             float next_val = data[next_pos];
                             if (next_val != float.MaxValue)
                             {
@@ -432,27 +431,18 @@ namespace OtsuFiltering
                         if (next_row != -1)
                         {
                             // Got a valid prev point, and a valid next point.
-                            int pos_prev = prev_row * in_data.Columns + curr_col;
+                            int pos_prev = prev_row * in_data.Columns + col;
                             float Pp = data[pos_prev];
-                            int pos_next = next_row * in_data.Columns + curr_col;
+                            int pos_next = next_row * in_data.Columns + col;
                             float Pn = data[pos_next];
 
-                            double x1 = in_data.ConvertRowToRadialPos(prev_row);
-                            double x2 = in_data.ConvertRowToRadialPos(curr_row);
-                            double x3 = in_data.ConvertRowToRadialPos(next_row);
+                            double x1_x = in_data.ConvertRowToRadialPos(prev_row);
+                            double x2_x = in_data.ConvertRowToRadialPos(curr_row);
+                            double x3_x = in_data.ConvertRowToRadialPos(next_row);
 
-                            Vector pt1 = new Vector(x1, Pp);
-                            Vector pt2 = new Vector(x2, Pc);
-
-                            Vector pt3 = new Vector(x3, Pn);
-
-                            double x1_x = pt1.X;
-                            double x2_x = pt2.X;
-                            double x3_x = pt3.X;
-
-                            double x1_y = pt1.Y;
-                            double x2_y = pt2.Y;
-                            double x3_y = pt3.Y;
+                            double x1_y = Pp;
+                            double x2_y = Pc;
+                            double x3_y = Pn;
 
                             // Fits a line through the three points by principal axes. The points
                             // are (radial position, height). mu1 and mu2 are the eigenvalues of
@@ -479,11 +469,8 @@ namespace OtsuFiltering
                             double mu1 = a / 2 + Math.Sqrt((a * a / 4) - b);
                             double mu2 = a / 2 - Math.Sqrt((a * a / 4) - b);
 
-                            double lambda1 = mu1;
-                            double lambda2 = mu2;
-
-                            Vector v1 = new Vector(Sxx + Syx - lambda2, Syy + Sxy - lambda2);
-                            Vector v2 = new Vector(Sxx + Syx - lambda1, Syy + Sxy - lambda1);
+                            Vector v1 = new Vector(Sxx + Syx - mu2, Syy + Sxy - mu2);
+                            Vector v2 = new Vector(Sxx + Syx - mu1, Syy + Sxy - mu1);
 
                             v1.Normalize();
                             v2.Normalize();
@@ -500,10 +487,10 @@ namespace OtsuFiltering
                                 //        2 is Groove Side,
                                 //        3 is Lug Side,
                                 //        4 is Lug Top.
-                                if (curr_char == 4)
-                                    characterization[pos] = 3;
-                                else if (curr_char == 1)
-                                    characterization[pos] = 3;
+                                if (curr_char == char_lug_surface)
+                                    characterization[pos] = char_lug_side;
+                                else if (curr_char == char_groove_bottom)
+                                    characterization[pos] = char_lug_side;
                             }
                         }
                         // else there is no valid next point.
