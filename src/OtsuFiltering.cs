@@ -295,8 +295,8 @@ namespace OtsuFiltering
                 float curr_value = in_ptr[curr_ptr];
                 if (curr_value != float.MaxValue)
                 {
-                    double point = data.ConvertRowToRadialPos(row);
-                    points.Add(new Point(curr_value, point));
+                    double radial_pos = data.ConvertRowToRadialPos(row);
+                    points.Add(new Point(curr_value, radial_pos));
                 }
                 curr_ptr += data.Columns;
             }
@@ -553,16 +553,16 @@ namespace OtsuFiltering
                 int pos = row * in_data.Columns;
                 for (int col = 1; col < cols; ++col)
                 {
-                    byte lt_lt = characterization[pos + col];
-                    byte lt_l = characterization[pos + col - 1];
+                    byte curr_char = characterization[pos + col];
+                    byte prev_char = characterization[pos + col - 1];
 
-                    if (lt_lt == char_lug_surface && lt_l == char_lug_surface)
+                    if (curr_char == char_lug_surface && prev_char == char_lug_surface)
                     {
-                        float curr_pos = data[pos + col];
-                        float prev_pos = data[pos + col - 1];
+                        float curr_height = data[pos + col];
+                        float prev_height = data[pos + col - 1];
                         // A height jump of more than 150 between two adjacent lug-top points marks
                         // both points as lug side.
-                        if (Math.Abs(curr_pos - prev_pos) > 150)
+                        if (Math.Abs(curr_height - prev_height) > 150)
                         {
                             tmp_surface[pos + col] = char_lug_side;
                             tmp_surface[pos + col - 1] = char_lug_side;
@@ -816,13 +816,13 @@ namespace OtsuFiltering
                         if (p1_p2_y == 0)
                             continue;
 
-                        double t_denom = (pt.Y - hull[k].Y) / p1_p2_y;
-                        double x_value = t_denom * p1_p2_x + hull[k].X;
+                        double t = (pt.Y - hull[k].Y) / p1_p2_y;
+                        double x_value = t * p1_p2_x + hull[k].X;
                         // check for validity of the formula.
-                        if (t_denom < 0 || t_denom > 1)
+                        if (t < 0 || t > 1)
                             continue;
 
-                        Point pR = new Point(x_value, t_denom * p1_p2_y + hull[k].Y);
+                        Point pR = new Point(x_value, t * p1_p2_y + hull[k].Y);
                         // When segments overlap in radial position, the nearest one in height
                         // wins.
                         double distancetoPR = Math.Abs(pR.X - pt.X);
@@ -1113,18 +1113,16 @@ namespace OtsuFiltering
             double Bvariance = 0;
             double Bmax = 0, Bstep = 0;
 
-            int valley = int.MinValue;
-            int valley_center = 0;
+            int peak = int.MinValue;
+            int peak_bin = 0;
 
-            // calculate the center of the valley.
-
-            // Look for 50%. above.
+            // Find the fullest bin in the upper half of the histogram.
             for (int ii = bin.Length / 2; ii < bin.Length; ++ii)
             {
-                if (bin[ii] > valley)
+                if (bin[ii] > peak)
                 {
-                    valley = bin[ii];
-                    valley_center = ii;
+                    peak = bin[ii];
+                    peak_bin = ii;
                 }
             }
             for (int ii = 0; ii < bin.Length; ++ii)
@@ -1151,7 +1149,7 @@ namespace OtsuFiltering
                 }
             }
             // Bstep is a double, so an odd sum keeps its half bin instead of being rounded down.
-            Bstep = (Bstep + valley_center) / 2;
+            Bstep = (Bstep + peak_bin) / 2;
 
             Bmax = Bstep * bin_size + min;
             return (float)Bmax;
@@ -1224,18 +1222,16 @@ namespace OtsuFiltering
             double Bmax = 0;
             int Bstep = 0;
 
-            int valley = int.MinValue;
-            int valley_center = 0;
+            int peak = int.MinValue;
+            int peak_bin = 0;
 
-            // calculate the center of the valley.
-
-            // Look for 50%. above.
+            // Find the fullest bin in the upper half of the histogram.
             for (int ii = bin.Length / 2; ii < bin.Length; ++ii)
             {
-                if (bin[ii] > valley)
+                if (bin[ii] > peak)
                 {
-                    valley = bin[ii];
-                    valley_center = ii;
+                    peak = bin[ii];
+                    peak_bin = ii;
                 }
             }
 
@@ -1262,7 +1258,7 @@ namespace OtsuFiltering
 
             // The cut is taken from the upper-half peak bin alone, with min truncated to an
             // integer.
-            Bmax = valley_center * bin_size + (int)min;
+            Bmax = peak_bin * bin_size + (int)min;
 
             OtsuFilteringResults results = new OtsuFilteringResults(in_data);
 
