@@ -310,13 +310,12 @@ namespace OtsuFiltering
         public static double PolygonArea(List<Point> Points)
         {
             int count = Points.Count;
-            double area = 0.0f;
+            double area = 0.0;
 
             for (int p = 0; p < count; p++)
             {
-                int prev = p;
                 int next = (p + 1) % count;
-                area += (Points[next].X - Points[prev].X) * (Points[next].Y + Points[prev].Y) / 2;
+                area += (Points[next].X - Points[p].X) * (Points[next].Y + Points[p].Y) / 2;
             }
 
             return Math.Abs(area);
@@ -338,9 +337,7 @@ namespace OtsuFiltering
 
             double angle_threshold_degrees = 70;
 
-            List<Point> total_hull = new List<Point>();
-
-            total_hull = CalculateConvexHullTread(points, angle_threshold_degrees);
+            List<Point> total_hull = CalculateConvexHullTread(points, angle_threshold_degrees);
 
             for (int j = 0; j < 20; ++j)
             {
@@ -912,12 +909,11 @@ namespace OtsuFiltering
                     int p_col = col_idx - 1;
                     if (p_col < 0)
                         p_col += cols;
-                    int t_col = col_idx;
                     int n_col = col_idx + 1;
                     n_col = n_col % cols;
 
                     double prev = tmp.GetDataPoint(row, p_col);
-                    double current = tmp.GetDataPoint(row, t_col);
+                    double current = tmp.GetDataPoint(row, col_idx);
                     double next = tmp.GetDataPoint(row, n_col);
 
                     if (prev != float.MaxValue && current != float.MaxValue)
@@ -939,7 +935,7 @@ namespace OtsuFiltering
                             }
                             if (Math.Abs(prev - next) > 200)
                             {
-                                good_data.SetDataPoint(row, t_col, float.MaxValue);
+                                good_data.SetDataPoint(row, col_idx, float.MaxValue);
                             }
 
                         }
@@ -954,8 +950,7 @@ namespace OtsuFiltering
             {
                 for (col_idx = 0; col_idx < cols; ++col_idx)
                 {
-                    int t_col = col_idx;
-                    double c_value = good_data.GetDataPoint(row, t_col);
+                    double c_value = good_data.GetDataPoint(row, col_idx);
 
                     if (c_value != float.MaxValue)
                     {
@@ -969,7 +964,7 @@ namespace OtsuFiltering
 
                         if (p_value == float.MaxValue || n_value == float.MaxValue)
                         {
-                            result.SetDataPoint(row, t_col, float.MaxValue);
+                            result.SetDataPoint(row, col_idx, float.MaxValue);
                         }
                     }
                 }

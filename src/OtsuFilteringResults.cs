@@ -29,7 +29,7 @@ namespace OtsuFiltering
         {
             if (this.ResultsPtr != IntPtr.Zero)
             {
-                this.Results = (byte*)0;
+                this.Results = null;
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(this.ResultsPtr);
                 this.ResultsPtr = IntPtr.Zero;
             }
